@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Media.Animation;
+using WpfClipboard = System.Windows.Clipboard;
+
+namespace ReactFast
+{
+    public partial class StatusWindow : Window
+    {
+        /// <summary>
+        /// Loads the layout from StatusWindow.xaml; the window adds no behaviour beyond it.
+        /// </summary>
+        public StatusWindow()
+        {
+            // Must run before any named element from the markup is used.
+            InitializeComponent();
+        }
+    }
+}
