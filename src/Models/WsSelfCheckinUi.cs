@@ -102,3 +102,40 @@ public sealed class WsSelfCheckinLottie
     [JsonPropertyName("requiresFullPaymentUrl")]
     public string? RequiresFullPaymentUrl { get; set; }
 }
+
+public sealed class WsUiConfigRef
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    /// <summary>
+    /// Null when the server sends no flag; only an explicit false means CLOSED.
+    /// </summary>
+    [JsonPropertyName("isActive")]
+    public bool? IsActive { get; set; }
+}
+
+public sealed class WsUiBadge
+{
+}
+
+public sealed class WsSelfCheckinUi
+{
+    [JsonPropertyName("messages")]
+    public WsSelfCheckinMessages? Messages { get; set; }
+
+    [JsonPropertyName("lottie")]
+    public WsSelfCheckinLottie? Lottie { get; set; }
+
+    [JsonPropertyName("bannerUrl")]
+    public string? BannerUrl { get; set; }
+}
+
+/// <summary>
+/// The WebSocket message {"type":"configUpdated","ui":{...}}.
+/// </summary>
+public sealed class WsConfigUpdated
+{
+    [JsonPropertyName("ui")]
+    public WsUiPayload? Ui { get; set; }
+}

@@ -11,15 +11,6 @@ using System.Threading.Tasks;
 
 namespace ReactFast.Services;
 
-public enum WsRegisterProbeResultKind
-{
-    Success,
-    SessionAlreadyActive,
-    Nack,
-    Timeout,
-    Error
-}
-
 public sealed record WsRegisterProbeResult(WsRegisterProbeResultKind Kind, string Message);
 
 /// <summary>

@@ -238,7 +238,7 @@ public sealed class PrinterService
     /// <summary>
     /// Example: ("badge", "application/pdf") gives ".pdf"; (null, "text/plain") gives ".bin".
     /// </summary>
-    private static string GuessExtension(string? fileName, string? contentType)
+    internal static string GuessExtension(string? fileName, string? contentType)
     {
         // prefer filename extension
         var ext = Path.GetExtension(fileName ?? "");
@@ -257,7 +257,7 @@ public sealed class PrinterService
         return ".bin";
     }
 
-    private static string SanitizeFileName(string s)
+    internal static string SanitizeFileName(string s)
     {
         s = s ?? "";
         // Example: "Max Müller.pdf" becomes "Max_M_ller_pdf"; runs of other characters collapse to

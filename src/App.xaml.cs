@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ReactFast
+{
+    public partial class App : Application
+    {
+    }
+}
