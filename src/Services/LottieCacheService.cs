@@ -57,7 +57,7 @@ namespace ReactFast.Services
             var l = self.Lottie;
             foreach (var url in new[]
                      {
-                         l.ClosedUrl, l.WaitingUrl, l.CheckingUrl, l.PrintingUrl, l.SuccessUrl,
+                         l.ClosedUrl, l.WaitingUrl, l.CheckingUrl, l.PrintingUrl, l.CreatingUrl, l.SuccessUrl,
                          l.LeadCreatedUrl, l.DeniedUrl, l.BlacklistUrl, l.DoubleBadgeUrl, l.RequiresFullPaymentUrl
                      })
             {

@@ -123,7 +123,7 @@ public sealed class PrinterService
         var psi = new ProcessStartInfo
         {
             FileName = sofficeExe,
-            Arguments = $"--headless --nologo --nolockcheck --nodefault --norestore --pt \"{odtPath}\"",
+            Arguments = $"--headless --nologo --nolockcheck --nodefault --norestore -p \"{odtPath}\"",
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden,
             UseShellExecute = false
