@@ -1,5 +1,3 @@
-using System.Text.Json;
-using ReactFast.Models;
 using ReactFast.Services;
 using Xunit;
 
@@ -34,17 +32,16 @@ public class DeviceSessionTests : IClassFixture<CheckinServerFixture>
         await using var client = new DeviceWsClient();
         var connected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var disconnected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var config = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.ConnectedChanged += up => (up ? connected : disconnected).TrySetResult(true);
-        client.ServerMessage += msg => { if (msg.Contains("\"configUpdated\"")) config.TrySetResult(msg); };
+        var config = CheckinServerFixture.ReceiveConfigAsync(client);
 
         await client.ConnectAsync(_server.BaseUrl, CheckinServerFixture.Serial, CheckinServerFixture.ApiKey);
         await connected.Task.WaitAsync(Wait);
         Assert.True(client.IsConnected);
 
         // getConfig is signed; the server answers only a valid signature with configUpdated.
-        var update = JsonSerializer.Deserialize<WsConfigUpdated>(await config.Task.WaitAsync(Wait));
-        Assert.Equal("SELF_CHECKIN", update!.Ui!.Mode);
+        var update = await config;
+        Assert.Equal("SELF_CHECKIN", update.Ui!.Mode);
         Assert.Equal(true, update.Ui.Config!.IsActive);
         Assert.Equal("Please scan your QR code.", update.Ui.SelfCheckinUi!.Messages!.Waiting);
         Assert.StartsWith(_server.BaseUrl + "/assets/", update.Ui.SelfCheckinUi.Lottie!.WaitingUrl);

@@ -54,9 +54,16 @@ public sealed class CheckinServerFixture : IAsyncLifetime
     public async Task<WsConfigUpdated> GetConfigAsync()
     {
         await using var client = new DeviceWsClient();
+        var config = ReceiveConfigAsync(client);
+        await client.ConnectAsync(BaseUrl, Serial, ApiKey);
+        return await config;
+    }
+
+    /// <summary>Call before ConnectAsync: the configUpdated that arrives through ServerMessage.</summary>
+    public static async Task<WsConfigUpdated> ReceiveConfigAsync(DeviceWsClient client)
+    {
         var config = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.ServerMessage += msg => { if (msg.Contains("\"configUpdated\"")) config.TrySetResult(msg); };
-        await client.ConnectAsync(BaseUrl, Serial, ApiKey);
         return JsonSerializer.Deserialize<WsConfigUpdated>(await config.Task.WaitAsync(TimeSpan.FromSeconds(10)))!;
     }
 
