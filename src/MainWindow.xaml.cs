@@ -305,6 +305,21 @@ namespace ReactFast
             }
         }
 
+        /// <summary>
+        /// A scan that is turned away before the backend sees it (queue full, no connection,
+        /// printer issue) does not hold the cooldown, so the same code can be scanned again at once.
+        /// </summary>
+        private void ForgetAcceptedPersonCodeScan(string cleaned)
+        {
+            lock (_scanDedupeLock)
+            {
+                if (string.Equals(_lastAcceptedPersonCode, cleaned, StringComparison.OrdinalIgnoreCase))
+                {
+                    _lastAcceptedPersonCode = null;
+                }
+            }
+        }
+
         private async void PrintingMsBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Guard: XAML can raise TextChanged during InitializeComponent before DI/init is complete
@@ -1186,6 +1201,7 @@ namespace ReactFast
                 if (queuePos > MaxScanQueueDepth)
                 {
                     Logger.Warning($"Scan queue full ({MaxScanQueueDepth}), dropping: {cleaned}");
+                    ForgetAcceptedPersonCodeScan(cleaned);
                     await Dispatcher.InvokeAsync(() =>
                     {
                         _state.LastError = $"Scan queue full – please wait ({MaxScanQueueDepth} pending).";
@@ -1219,6 +1235,7 @@ namespace ReactFast
                 // WS muss da sein, sonst keine Auslösung
                 if (!_state.WsConnected)
                 {
+                    ForgetAcceptedPersonCodeScan(cleaned);
                     await Dispatcher.InvokeAsync(() =>
                     {
                         _state.LastError = "Lost connection";
@@ -1239,6 +1256,7 @@ namespace ReactFast
                 }
                 if (!IsWithoutPrintingMode && !_state.PrinterOk)
                 {
+                    ForgetAcceptedPersonCodeScan(cleaned);
                     await Dispatcher.InvokeAsync(() =>
                     {
                         _state.LastError = "Printer issue: " + (_state.PrinterIssueText ?? "Unknown");
@@ -1465,8 +1483,8 @@ namespace ReactFast
                     else
                     {
                         // With printing deactivated, the backend is expected to return an action.
-                        // A document response is logged as DENIED for timing, but the kiosk screen
-                        // is not changed here, and the bytes are discarded without being written.
+                        // A document response is shown as DENIED, then WAITING, and the bytes are
+                        // discarded without being written.
                         if (IsWithoutPrintingMode)
                         {
                             await Dispatcher.InvokeAsync(() =>
@@ -1480,6 +1498,9 @@ namespace ReactFast
                             }
 
                             postResponseWdCts?.Cancel();
+                            await ShowKioskStateSafeAsync("DENIED", customLottieUrl: null, fast: true);
+                            await Task.Delay(4000);
+                            await ShowKioskStateSafeAsync("WAITING", customLottieUrl: null, fast: true);
                         }
                         else
                         {

@@ -439,9 +439,10 @@ namespace ReactFast
 
                 state.Chunks[index] = chunk;
 
-                // Completion waits until every slot holds a non-empty string. Chunks may arrive in
-                // any order; the bytes are decoded only once the last gap is filled.
-                if (state.Chunks.Any(string.IsNullOrEmpty))
+                // Completion waits until every slot holds a chunk; an empty asset arrives as one
+                // empty chunk. Chunks may arrive in any order; the bytes are decoded only once the
+                // last gap is filled.
+                if (state.Chunks.Any(c => c is null))
                 {
                     return true;
                 }
@@ -1285,6 +1286,13 @@ namespace ReactFast
                     return;
                 }
 
+                // The page's setState plays no animation for CLOSED, so the closed animation goes
+                // through setLottie, as in ShowClosedAsync.
+                if (sNorm == "CLOSED" && applyLottie)
+                {
+                    await SetLottieAsync(lottieSourceUrl!);
+                }
+
                 await SetStateAsync(sNorm, lottieJson);
                 // For BLACKLIST, the configured blacklist text replaces the page's default text,
                 // so it must come after setState, which rewrites the message.
@@ -1669,15 +1677,17 @@ namespace ReactFast
             _lastWebViewRecoverUtc = DateTime.UtcNow;
             // All caches of what the page shows are reset, so the freshly loaded page gets its
             // banner and animation again. Once the reload finishes, NavigationCompleted restores
-            // WAITING.
+            // CLOSED when the event is closed and WAITING otherwise. A forced no-connection or
+            // printer-issue screen sets no restore state, so NavigationCompleted shows it again.
             _skipLottieUntilUtc = DateTime.MinValue;
             _lastRenderKey = null;
             _lastBannerSourceUrl = null;
-            _stateToRestoreAfterNav = "WAITING";
+            _stateToRestoreAfterNav = _forceNoConnection || _forcePrinterIssue ? null
+                : _currentState == "CLOSED" ? "CLOSED" : "WAITING";
 
             try
             {
-                Logger.Warning($"WebView recovery start ({reason}) -> full UI restore WAITING");
+                Logger.Warning($"WebView recovery start ({reason}) -> full UI restore {_stateToRestoreAfterNav ?? "forced screen"}");
 
                 // With _webReady false, every script call returns immediately until the new page
                 // reports completion.
@@ -1741,7 +1751,15 @@ namespace ReactFast
                 }
             }
 
-            await SetStateAsync(state, lottieJson);
+            // The closed screen needs its animation through setLottie, which ShowClosedAsync does.
+            if (state == "CLOSED" && _lastUi != null)
+            {
+                await ShowClosedAsync(_lastUi);
+            }
+            else
+            {
+                await SetStateAsync(state, lottieJson);
+            }
             Logger.Info($"WebView recovered, full UI restored -> {state} (banner+lottie)");
         }
 

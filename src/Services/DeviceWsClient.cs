@@ -239,9 +239,11 @@ public sealed class DeviceWsClient : IAsyncDisposable
             _sessionConflictPending = false;
             _registered = false;
             _loopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            // The lambda reads _loopCts when it runs on the pool thread, not when the lambda is
-            // created.
-            _loopTask = Task.Run(() => ConnectionLoopAsync(_loopCts.Token));
+            // The token is read here, under the lock, so the loop runs on this source even when
+            // DisconnectAsync or a later ConnectAsync has changed the field before the pool thread
+            // starts it.
+            var loopToken = _loopCts.Token;
+            _loopTask = Task.Run(() => ConnectionLoopAsync(loopToken));
         }
 
         return Task.CompletedTask;
@@ -288,7 +290,21 @@ public sealed class DeviceWsClient : IAsyncDisposable
             catch (Exception ex) { Logger.Warning("Error waiting for WS loop", ex); }
         }
 
-        SetConnected(false);
+        cts?.Dispose();
+
+        // Any loop in the fields now was started by a ConnectAsync after this call took them; it
+        // keeps its own connection state.
+        if (!IsReplaced(CancellationToken.None))
+            SetConnected(false);
+    }
+
+    /// <summary>
+    /// True once the fields hold another loop than the one on ct, as when ConnectAsync follows an
+    /// unfinished DisconnectAsync. That loop is stopping and leaves socket and state to the newer one.
+    /// </summary>
+    private bool IsReplaced(CancellationToken ct)
+    {
+        lock (_sync) return _loopCts != null && _loopCts.Token != ct;
     }
 
     private async Task ConnectionLoopAsync(CancellationToken ct)
@@ -299,6 +315,7 @@ public sealed class DeviceWsClient : IAsyncDisposable
             {
                 // Clean state each attempt
                 await CloseSocketSilentlyAsync().ConfigureAwait(false);
+                SetConnected(false);
                 _registered = false;
                 _sessionConflictPending = false;
 
@@ -317,18 +334,23 @@ public sealed class DeviceWsClient : IAsyncDisposable
 
                 // Start heartbeat AFTER register
                 _lastHbAckMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                var hbTask = Task.Run(() => HeartbeatLoopAsync(ct));
+                // Both loops of this attempt end with it, so no heartbeat loop outlives its socket.
+                using var attemptCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                var hbTask = Task.Run(() => HeartbeatLoopAsync(attemptCts.Token));
 
                 // Receive loop (runs until closed/error)
-                var recvTask = Task.Run(() => ReceiveLoopAsync(ct));
+                var recvTask = Task.Run(() => ReceiveLoopAsync(attemptCts.Token));
 
                 // Wait until either loop ends
                 var done = await Task.WhenAny(hbTask, recvTask).ConfigureAwait(false);
+
+                if (IsReplaced(ct)) break;
 
                 // Cleanup for this connection attempt
                 await CloseSocketSilentlyAsync().ConfigureAwait(false);
                 SetConnected(false);
                 _registered = false;
+                attemptCts.Cancel();
 
                 // A conflict flagged by HandleServerMessage takes priority over the normal
                 // reconnect, and it is handled before awaiting done, so its exception is never
@@ -390,6 +412,8 @@ public sealed class DeviceWsClient : IAsyncDisposable
             }
             catch (Exception ex)
             {
+                if (IsReplaced(ct)) break;
+
                 SetConnected(false);
                 _registered = false;
                 var errMsg = ex.Message ?? "";
@@ -408,18 +432,27 @@ public sealed class DeviceWsClient : IAsyncDisposable
             }
         }
 
-        await CloseSocketSilentlyAsync().ConfigureAwait(false);
-        SetConnected(false);
-        _registered = false;
+        if (!IsReplaced(ct))
+        {
+            await CloseSocketSilentlyAsync().ConfigureAwait(false);
+            SetConnected(false);
+            _registered = false;
+        }
 
         // This runs when the loop ends by itself, either after giving up or on cancellation, so
-        // ConnectAsync can start again.
+        // ConnectAsync can start again. Fields that DisconnectAsync took or a newer loop holds stay.
+        CancellationTokenSource? finished = null;
         lock (_sync)
         {
             // Mark as finished
-            _loopCts = null;
-            _loopTask = null;
+            if (_loopCts?.Token == ct)
+            {
+                finished = _loopCts;
+                _loopCts = null;
+                _loopTask = null;
+            }
         }
+        finished?.Dispose();
 
         Info?.Invoke("WS loop stopped");
     }
@@ -566,9 +599,13 @@ public sealed class DeviceWsClient : IAsyncDisposable
             // pass through all other messages (updateAvailable, config, resultConfirmed, etc.)
             ServerMessage?.Invoke(msg);
         }
-        catch
+        catch (JsonException)
         {
             // ignore malformed json
+        }
+        catch (Exception ex)
+        {
+            Logger.Warning("Error handling WS server message", ex);
         }
     }
 

@@ -21,9 +21,9 @@ namespace ReactFast.Services
         private static readonly HttpClient Http = CreateHttpClient();
         /// <summary>
         /// Keyed by kind plus URL so concurrent requests for the same asset share one download
-        /// task.
+        /// task. The Lazy starts it once, even when GetOrAdd runs its factory twice.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, Task> ActiveDownloads =
+        private static readonly ConcurrentDictionary<string, Lazy<Task>> ActiveDownloads =
             new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// URLs that returned 404 are remembered for the process lifetime and never retried.
@@ -251,7 +251,7 @@ namespace ReactFast.Services
             if (File.Exists(path)) return Task.CompletedTask;
 
             // The finally in DownloadCoreAsync removes this key so a later failure can be retried.
-            return ActiveDownloads.GetOrAdd("lottie:" + url, _ => DownloadCoreAsync(url, path, "Lottie"));
+            return ActiveDownloads.GetOrAdd("lottie:" + url, _ => new Lazy<Task>(() => DownloadCoreAsync(url, path, "Lottie"))).Value;
         }
 
         public Task DownloadBannerToCacheAsync(string url)
@@ -262,7 +262,7 @@ namespace ReactFast.Services
             EnsureBannerCacheDir();
             if (FindBannerCacheFile(url) != null) return Task.CompletedTask;
 
-            return ActiveDownloads.GetOrAdd("banner:" + url, _ => DownloadBannerCoreAsync(url));
+            return ActiveDownloads.GetOrAdd("banner:" + url, _ => new Lazy<Task>(() => DownloadBannerCoreAsync(url))).Value;
         }
 
         private async Task DownloadBannerCoreAsync(string url)

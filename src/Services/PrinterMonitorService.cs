@@ -73,7 +73,7 @@ namespace ReactFast.Services
 
         private static PrinterHealth CheckDefaultPrinter()
         {
-            var queue = LocalPrintServer.GetDefaultPrintQueue();
+            using var queue = LocalPrintServer.GetDefaultPrintQueue();
             // Refresh is needed so the queue reports live status rather than cached values.
             queue.Refresh();
 

@@ -26,8 +26,8 @@ public sealed class PrinterService
     {
         try
         {
-            var server = new LocalPrintServer();
-            var q = server.DefaultPrintQueue;
+            using var server = new LocalPrintServer();
+            using var q = server.DefaultPrintQueue;
             // Never throws and never returns null; the German placeholder text is meant for
             // display, not as a printer name to pass on.
             var result = q?.FullName ?? q?.Name ?? "(kein Standarddrucker gesetzt)";
@@ -153,10 +153,10 @@ public sealed class PrinterService
             UseShellExecute = true
         };
 
-        // With UseShellExecute the result can be null even when the verb ran through an already
-        // open app, so null is treated as failure.
+        // With UseShellExecute the result is null when the verb ran through an already open app;
+        // the document was still handed on. A verb that cannot run throws here.
         using var proc = Process.Start(psi);
-        if (proc is null) throw new Exception("Print process konnte nicht gestartet werden.");
+        if (proc is null) Logger.Info($"Shell print handed to a running application: {path}");
         // no waiting: shell print is async anyway
     }
 
