@@ -1791,7 +1791,7 @@ namespace ReactFast
                 }
 
                 // The wait for all chunks is limited to 90 seconds. This is separate from the
-                // 5-second limit at 1633, which covers only starting the script; the script
+                // 5-second limit above, which covers only starting the script; the script
                 // returns before its fetch finishes.
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
                 var completed = await Task.WhenAny(state.Completion.Task, Task.Delay(Timeout.Infinite, timeout.Token));

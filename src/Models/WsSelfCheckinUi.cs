@@ -2,15 +2,11 @@ using System.Text.Json.Serialization;
 
 namespace ReactFast.Models;
 
-// =================================================================
-// WebSocket: Generator-Ziel "ui" — Payload & Selbst-Checkin-UI
-// =================================================================
-
+/// <summary>
+/// All members are nullable; any part may be absent from a given message.
+/// </summary>
 public sealed class WsUiPayload
 {
-    /// <summary>
-    /// All members are nullable; any part may be absent from a given message.
-    /// </summary>
     [JsonPropertyName("mode")]
     public string? Mode { get; set; }
 

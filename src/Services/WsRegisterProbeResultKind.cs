@@ -1,15 +1,11 @@
 namespace ReactFast.Services;
 
-// =================================================================
-// WebSocket-Register-Handshake-Analyse
-// =================================================================
-
+/// <summary>
+/// Outcome of a WebSocket register attempt; Nack and SessionAlreadyActive are refusals,
+/// distinct from Timeout and Error.
+/// </summary>
 public enum WsRegisterProbeResultKind
 {
-    /// <summary>
-    /// Outcome of a WebSocket register attempt; Nack and SessionAlreadyActive are refusals,
-    /// distinct from Timeout and Error.
-    /// </summary>
     Success,
     SessionAlreadyActive,
     Nack,
