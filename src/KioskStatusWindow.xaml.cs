@@ -1217,8 +1217,7 @@ namespace ReactFast
             {
                 try
                 {
-                    var playUrl = await _lottieCache.ResolveBannerUrlAsync(bannerSourceUrl);
-                    bannerPlayUrl = playUrl;
+                    bannerPlayUrl = await _lottieCache.ResolveBannerUrlAsync(bannerSourceUrl);
                 }
                 catch (Exception ex)
                 {
@@ -1572,7 +1571,7 @@ namespace ReactFast
 
             if (!ok)
             {
-                Logger.Debug($"setLottie timed out (recovery scheduled if needed)");
+                Logger.Debug("setLottie timed out (recovery scheduled if needed)");
             }
         }
 
@@ -1984,9 +1983,7 @@ namespace ReactFast
                     return;
                 }
 
-                var virt = LottieCacheService.GetVirtualUrlIfCached(source);
-                var res = virt ?? source.Trim();
-                m[state] = res;
+                m[state] = LottieCacheService.GetVirtualUrlIfCached(source) ?? source.Trim();
             }
 
             AddIfNotNull("CHECKING", l.CheckingUrl, map);

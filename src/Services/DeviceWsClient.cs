@@ -364,7 +364,7 @@ public sealed class DeviceWsClient : IAsyncDisposable
                         "Dieses Gerät ist bereits verbunden. Bitte die andere Instanz schließen oder einen anderen Gerätenamen verwenden.";
                     SessionAlreadyActive?.Invoke(conflictMsg);
                     Error?.Invoke(conflictMsg);
-                    Logger.Warning($"WS SESSION_ALREADY_ACTIVE (attempt {_sessionConflictAttempts}/{5})", null);
+                    Logger.Warning($"WS SESSION_ALREADY_ACTIVE (attempt {_sessionConflictAttempts}/5)", null);
 
                     if (_sessionConflictAttempts >= 5)
                     {

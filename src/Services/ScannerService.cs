@@ -2,7 +2,6 @@ using System;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
-using Logger = ReactFast.Services.Logger;
 
 namespace ReactFast.Services;
 
