@@ -943,18 +943,18 @@ namespace ReactFast
             }
 
             stateRaw = state ?? action;
-            if (TryGetString(fetch, "UiMessage", out var msgObj1))
+            if (TryGetString(fetch, "UiMessage", out var uiMsg))
             {
-                uiMessage = msgObj1;
+                uiMessage = uiMsg;
             }
-            else if (TryGetString(fetch, "Message", out var msgObj2))
+            else if (TryGetString(fetch, "Message", out var plainMsg))
             {
-                uiMessage = msgObj2;
+                uiMessage = plainMsg;
             }
 
-            if (TryGetString(fetch, "UiLottieUrl", out var lottieObj))
+            if (TryGetString(fetch, "UiLottieUrl", out var lottieUrl))
             {
-                uiLottieUrl = lottieObj;
+                uiLottieUrl = lottieUrl;
             }
 
             return true;
@@ -1340,7 +1340,7 @@ namespace ReactFast
                     using var watchdogCts = new CancellationTokenSource();
 
                     // Fall back from CHECKING to WAITING when the backend takes too long.
-                    var bgTask = Task.Run(async () =>
+                    var checkingWatchdogTask = Task.Run(async () =>
                     {
                         try
                         {
@@ -1375,7 +1375,7 @@ namespace ReactFast
                             // The bare catch block ignores any fault from the watchdog task, so a
                             // failure there cannot hide the real fetch result or the fetch
                             // exception.
-                            await bgTask.ConfigureAwait(false);
+                            await checkingWatchdogTask.ConfigureAwait(false);
                         }
                         catch { }
                     }
