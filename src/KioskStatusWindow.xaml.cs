@@ -135,7 +135,7 @@ namespace ReactFast
                         "ReactFast",
                         "WebView2");
 
-                    System.IO.Directory.CreateDirectory(userDataFolder);
+                    Directory.CreateDirectory(userDataFolder);
                     var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
                         browserExecutableFolder: null,
                         userDataFolder: userDataFolder,
@@ -162,7 +162,7 @@ namespace ReactFast
                 try
                 {
                     var assetsFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets");
-                    System.IO.Directory.CreateDirectory(assetsFolder);
+                    Directory.CreateDirectory(assetsFolder);
 
                     // The page loads files through these virtual hosts. A failure here is ignored
                     // and shows up later as missing assets.
@@ -172,14 +172,14 @@ namespace ReactFast
                         accessKind: Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
 
                     var cacheFolder = LottieCacheService.CacheDir;
-                    System.IO.Directory.CreateDirectory(cacheFolder);
+                    Directory.CreateDirectory(cacheFolder);
                     LottieWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(
                         hostName: "lottiecache",
                         folderPath: cacheFolder,
                         accessKind: Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
 
                     var bannerCacheFolder = LottieCacheService.BannerCacheDir;
-                    System.IO.Directory.CreateDirectory(bannerCacheFolder);
+                    Directory.CreateDirectory(bannerCacheFolder);
                     LottieWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(
                         hostName: "bannercache",
                         folderPath: bannerCacheFolder,

@@ -10,7 +10,7 @@ namespace ReactFast.Services
         public event Action<PrinterHealth>? HealthChanged;
 
         private System.Threading.CancellationTokenSource? _cts;
-        private System.Threading.Tasks.Task? _loop;
+        private Task? _loop;
 
         public void Start(int pollMs = 1200)
         {
