@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Media.Animation;
-using WpfClipboard = System.Windows.Clipboard;
 
 namespace ReactFast
 {
